@@ -118,62 +118,37 @@ namespace BepuPhysics
         public RigidPose Pose;
     }
 
-    public class Bodies
+    /// <summary>Items stored in the order they are added; a handle's value is its index, and the
+    /// indexer gives a ref, so writes through it change the item.</summary>
+    public abstract class Store<T>
     {
-        private BodyReference[] _items = new BodyReference[8];
-        public int Count { get; private set; }
+        protected readonly List<T> Items = [];
+        public int Count => Items.Count;
+        protected ref T At(int index) => ref System.Runtime.InteropServices.CollectionsMarshal.AsSpan(Items)[index];
+    }
 
-        /// <summary>Ref to the stored body; writes through it change the body.</summary>
-        public ref BodyReference this[BodyHandle handle]
-        {
-            get
-            {
-                if ((uint)handle.Value >= (uint)Count)
-                    throw new ArgumentOutOfRangeException(nameof(handle), $"no body with handle {handle.Value}");
-                return ref _items[handle.Value];
-            }
-        }
-
+    public sealed class Bodies : Store<BodyReference>
+    {
+        public ref BodyReference this[BodyHandle handle] => ref At(handle.Value);
         public bool Exists(BodyHandle handle) => (uint)handle.Value < (uint)Count;
 
         internal BodyHandle Add(RigidPose pose, Vector3 min, Vector3 max)
         {
-            if (Count == _items.Length) Array.Resize(ref _items, _items.Length * 2);
             var handle = new BodyHandle(Count);
-            _items[Count++] = new BodyReference
-            {
-                Handle = handle,
-                Pose = pose,
-                BoundingBox = new BoundingBox(min, max),
-                Awake = true,
-            };
+            Items.Add(new BodyReference { Handle = handle, Pose = pose, BoundingBox = new BoundingBox(min, max), Awake = true });
             return handle;
         }
     }
 
-    public class Statics
+    public sealed class Statics : Store<StaticReference>
     {
-        private StaticReference[] _items = new StaticReference[8];
-        public int Count { get; private set; }
-
-        /// <summary>Ref to the stored static; writes through it change the static.</summary>
-        public ref StaticReference this[StaticHandle handle]
-        {
-            get
-            {
-                if ((uint)handle.Value >= (uint)Count)
-                    throw new ArgumentOutOfRangeException(nameof(handle), $"no static with handle {handle.Value}");
-                return ref _items[handle.Value];
-            }
-        }
-
+        public ref StaticReference this[StaticHandle handle] => ref At(handle.Value);
         public bool Exists(StaticHandle handle) => (uint)handle.Value < (uint)Count;
 
         internal StaticHandle Add(RigidPose pose)
         {
-            if (Count == _items.Length) Array.Resize(ref _items, _items.Length * 2);
             var handle = new StaticHandle(Count);
-            _items[Count++] = new StaticReference { Handle = handle, Pose = pose };
+            Items.Add(new StaticReference { Handle = handle, Pose = pose });
             return handle;
         }
     }
