@@ -14,6 +14,7 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using Brutal.Numerics;
+using HarmonyLib;
 using KSA;
 
 namespace LaunchCatapult;
@@ -99,6 +100,16 @@ internal static class StaticSites
                 sea.X, sea.Y, sea.Z, 1);
             site.UpdateRenderData(viewport, frameIndex, ref ltw);
         }
+    }
+
+    /// <summary>
+    /// Joins DrawHidden to every rendered view, as Lights joins its own work.
+    /// </summary>
+    [HarmonyPatch(typeof(Universe), nameof(Universe.UpdateRenderData))]
+    private static class EachView
+    {
+        [HarmonyPostfix]
+        private static void Postfix(IViewport viewport, int frameIndex) => DrawHidden(viewport, frameIndex);
     }
 
     /// <summary>
