@@ -78,7 +78,7 @@ static class Host
 
         // The loader: the other mods asked for, then this mod with the assets that mod.toml lists.
         if (bridge != null) Assembly.Load("KsaBridge");
-        if (oblate) Assembly.Load("OblateEarth");
+        if (oblate) Oblate(earth);
         var toml = File.ReadAllText(Path.Combine(mod, "mod.toml"));
         var assets = Regex.Match(toml, @"assets\s*=\s*\[(.*?)\]", RegexOptions.Singleline);
         foreach (Match m in Regex.Matches(assets.Groups[1].Value, "\"([^\"]+)\""))
@@ -133,8 +133,8 @@ static class Host
             if (!menuShown && now >= 1) { menuShown = true; Offers("launch menu", new VehicleLaunchMenu()); }
             if (Program.EditorFlag && !editorShown) { editorShown = true; Offers("vehicle editor", new VehicleEditor()); }
             editorShown &= Program.EditorFlag;
-            // A frame after a regrid, the physics grids go back to the old separation under the new masks.
-            if (Due(regridAt - 1 / 60.0))
+            // Once the mod has taken the new grids, the physics grids go back to the old separation under its masks.
+            if (Due(regridAt))
                 foreach (var ph in clutter.PlanetPhysicalData[earth.Hash]) ph.VesselGrid.ObjectSeparation = separation;
             if (shows.Any(Due))
             {
@@ -143,6 +143,13 @@ static class Host
                 var o = ImGuiHelper.Overlay;
                 Console.WriteLine($"host: overlay: {o.Lines.Count} lines; {cmd.Draws.Count} draws; {Program.LightSystem.Created.Count} lights");
                 foreach (var t in o.Texts) Console.WriteLine("host: overlay text: " + t.Item3);
+                foreach (var v in Vehicle.All)
+                {
+                    var (up, east, north) = Celestial.Axes(v.PositionCcf);
+                    var x = new double3(1, 0, 0).Transform(v.Body2Ccf);
+                    Console.WriteLine($"host: '{v.Id}' at {Math.Asin(up.Z) * 180 / Math.PI:F6}, {Math.Atan2(up.Y, up.X) * 180 / Math.PI:F6}, " +
+                        $"lowest point {v.HeightAboveGround():F2} m above the ground, heading {(Math.Atan2(double3.Dot(x, east), double3.Dot(x, north)) * 180 / Math.PI + 360) % 360:F1} deg, {v.GetSurfaceSpeed():F1} m/s");
+                }
             }
             var wait = TimeSpan.FromSeconds((frame + 1) / 60.0) - wall.Elapsed;
             if (wait > TimeSpan.Zero) Thread.Sleep(wait);
@@ -154,7 +161,8 @@ static class Host
             {
                 var data = new ClutterEcotypeSaveData();
                 clutter.PlanetPlacementData[earth.Hash][i].SerializeSave(data);
-                Console.WriteLine($"host: save of {ecotypes[i]}: {data.Excluded.Count} cells with exclusions");
+                Console.WriteLine($"host: save of {ecotypes[i]}: {data.Excluded.Count} cells with exclusions " +
+                    $"({clutter.PlanetPlacementData[earth.Hash][i].Exclusions.Count} in play)");
             }
         foreach (var l in earth.BodyTemplate.Locations)
             if (l.GetStaticObject() is { RenderCalls: > 0 } o)
@@ -162,6 +170,9 @@ static class Host
         Console.WriteLine("host: markers drawn: " + string.Join(", ", earth.BodyTemplate.Locations.Where(l => l.DrawnUi > 0).Select(l => l.Key)));
         return 0;
     }
+
+    /// <summary>OblateEarth loaded: the body's sea level, and its ground with it, lies on its ellipsoid.</summary>
+    static void Oblate(Celestial earth) => earth.Datum = d => OblateEarth.SeaLevel.OffsetM(earth, d);
 
     static JsonObject? RunBridge(string name, string json) => KsaBridge.Bridge.Run(name, JsonNode.Parse(json)!.AsObject());
 
@@ -251,7 +262,7 @@ static class Host
         var hit = new Nearest { T = float.MaxValue };
         ref var shape = ref ConstraintSim.ReadOnlyShapes.GetShape<BigCompound>(pad.GetStaticObject()!.CollisionShape.Index);
         shape.RayTest(ref pose, ref ray, ref max, ConstraintSim.ReadOnlyShapes, null!, ref hit);
-        return hit.T < 2 ? 2 - hit.T : 0;
+        return hit.T < 2 - 1e-3f ? 2 - hit.T : 0;
     }
 
     /// <summary>A static's pose relative to an origin: its ground point raised by its ground offset, axes up, east, north.</summary>

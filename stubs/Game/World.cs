@@ -95,6 +95,8 @@ namespace KSA
         /// <summary>A broad mountain: its peak direction, height and width in radians.</summary>
         public double3 Peak = DirFromLatLon(-3.0674, 37.3556);
         public double PeakHeight = 4000, PeakWidth = 0.01, Plain = 300;
+        /// <summary>Sea level over the mean sphere along a direction, where a mod (OblateEarth) reshapes the body.</summary>
+        public Func<double3, double>? Datum;
 
         public static double3 DirFromLatLon(double latDeg, double lonDeg)
         {
@@ -107,7 +109,7 @@ namespace KSA
         public double GetTerrainHeightFromDirCcf(double3 dirCcf, bool raw)
         {
             var a = Math.Acos(Math.Clamp(double3.Dot(double3.Normalize(dirCcf), Peak), -1, 1)) / PeakWidth;
-            return Plain + PeakHeight * Math.Exp(-a * a);
+            return (Datum?.Invoke(double3.Normalize(dirCcf)) ?? 0) + Plain + PeakHeight * Math.Exp(-a * a);
         }
 
         public doubleQuat GetCcf2Cce() =>
