@@ -249,7 +249,9 @@ static class Host
             v.Move(dt);
             if (pad == null) continue;
             var lift = Corners(v).Max(c => Inside(earth, pad, c));
-            if (lift > 0) v.SetStateCcf(v.PositionCcf + double3.Normalize(v.PositionCcf) * lift, default, v.Body2Ccf);
+            var up = double3.Normalize(v.PositionCcf);
+            // Resting on the boxes: lifted out of them, and their top stops the fall but not the slide.
+            if (lift > 0) v.SetStateCcf(v.PositionCcf + up * lift, v.VelocityCcf - up * Math.Min(0, double3.Dot(v.VelocityCcf, up)), v.Body2Ccf);
         }
     }
 
