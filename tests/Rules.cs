@@ -42,4 +42,19 @@ public class Rules
         Assert.Equal((254, 255, 0), (c.R, c.G, c.B));
         Assert.Equal(128, ((byte4)c.A(0.5f)).A);
     }
+
+    [Fact]
+    public void CubeHullGivesTwelveEdgesAndLightsPastMaxAreDropped()
+    {
+        var cube = Enumerable.Range(0, 8).Select(i => new double3(i & 1, (i >> 1) & 1, (i >> 2) & 1)).ToArray();
+        var edges = new List<double3>();
+        Call(typeof(ColliderView), "AddHullEdges", cube, edges);
+        Assert.Equal(24, edges.Count);
+        Assert.All(edges.Chunk(2), e => Assert.Equal(1, (e[1] - e[0]).Length(), 9));
+        LightPoints.Clear();
+        for (int i = 0; i <= LightPoints.Max; i++) LightPoints.Add(new float3(i, 0, 0), 1, new float3(1, 1, 1), 1);
+        var count = typeof(LightPoints).GetField("_count", BindingFlags.NonPublic | BindingFlags.Static)!;
+        Assert.Equal(LightPoints.Max, count.GetValue(null));
+        LightPoints.Clear();
+    }
 }
