@@ -36,12 +36,12 @@ public class StartJobs
             Run.Write(d, "launchcatapult_points_request.txt", "pk " + Path.Combine(d, "pts.bin"));
         }, "--seconds", "4", "--reset", "2", "--save");
         var log = File.ReadAllText(Path.Combine(docs, "logs", "LaunchCatapult.log"));
-        foreach (var s in new[] { "patched PartContactLoad.Report", "patched Vehicle.PrepareWorker", "static sites: 11 placed, 0 missing",
-                     "runway launch site 'Kilimanjaro Runway'", "[INFO] clutter clearing check: grass", "lights: 9 on 5 objects",
+        foreach (var s in new[] { "patched PartContactLoad.Report", "patched Vehicle.PrepareWorker", "static sites: 17 placed, 0 missing",
+                     "runway launch site 'Kilimanjaro Runway'", "780 m of runway behind, 3420 m ahead", "[INFO] clutter clearing check: grass", "lights: 9 on 5 objects",
                      "OblateEarth not found", "ground at points 'pk' written", "terrain 'kili' written" })
             Assert.Contains(s, log);
-        Assert.Contains("launch menu offers: Kilimanjaro Runway\n", o);
-        Assert.Contains("markers drawn: Kilimanjaro Runway\n", o);
+        Assert.Contains("launch menu offers: Kilimanjaro Runway, CapePadA, CapePadB\n", o);
+        Assert.Contains("markers drawn: Kilimanjaro Runway, CapePadA, CapePadB\n", o);
         Assert.Matches(@"save of grass: 0 cells with exclusions \([1-9]\d* in play\)", o);
         var ex = Path.Combine(docs, "exports", "LaunchCatapult");
         Assert.Equal(20 * 20 * 4, new FileInfo(Path.Combine(ex, "kili_sphere.f32")).Length);
@@ -95,9 +95,9 @@ public class CatapultJobs
         Assert.Single(System.Text.RegularExpressions.Regex.Matches(log, "runway: laid 'TestPlane' on Kilimanjaro Runway"));
         Assert.Single(System.Text.RegularExpressions.Regex.Matches(log, "runway: laid 'CatapultTestRocket' on a Cape spot"));
         Assert.Matches(@"'TestPlane' at -3\.19434\d, 37\.100000, lowest point 7\.\d+ m above the ground, heading (0\.0|360\.0) deg", o);
-        Assert.Contains("'CatapultTestRocket' at 28.608000, -80.604000", o);
+        Assert.Matches(@"'CatapultTestRocket' at 28\.608000, -80\.604000, .* heading 270\.0 deg", o);
         Assert.Matches(@"'TestPlane' at 0\.000000, 0\.000000, lowest point -?0\.00 m above the ground", o);
-        Assert.Contains("vehicle editor offers: Kilimanjaro Runway", o);
+        Assert.Contains("vehicle editor offers: Kilimanjaro Runway, CapePadA, CapePadB\n", o);
         var overlays = System.Text.RegularExpressions.Regex.Matches(o, @"overlay: (\d+) lines");
         Assert.Equal(["5", "0"], overlays.Select(m => m.Groups[1].Value));
     }

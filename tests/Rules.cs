@@ -20,7 +20,7 @@ public class Rules
         var mixed = new List<LocationObject> { At("LC_Catapult"), At("Kilimanjaro Runway"), At("LC_Airfield_Runway_00") };
         Call(trim, "Trim", mixed);
         Assert.Equal(["Kilimanjaro Runway"], mixed.Select(o => o.Situation!.LocationId));
-        var ours = new List<LocationObject> { At("LC_Catapult"), At("LC_Cape_Pad_A") };
+        var ours = new List<LocationObject> { At("LC_Catapult"), At("LC_Airfield_Runway_00") };
         Call(trim, "Trim", ours);
         Assert.Equal(2, ours.Count);
     }
@@ -31,7 +31,7 @@ public class Rules
         var markers = typeof(StaticSites).Assembly.GetType("LaunchCatapult.Markers")!;
         Assert.Equal(false, Call(markers, "Prefix", new LandmarkReference { Key = "LC_Catapult" }));
         Assert.Equal(true, Call(markers, "Prefix", new LandmarkReference { Key = "Kilimanjaro Runway" }));
-        Assert.Equal("LC_Cape_Pad_A", StaticSites.KeyOf("LC_Cape_Pad_A"));
+        Assert.Equal("LC_Airfield_Runway_00", StaticSites.KeyOf("LC_Airfield_Runway_00"));
         Assert.Equal("KSC 39A", StaticSites.KeyOf("KSC_39A"));
     }
 

@@ -1,5 +1,5 @@
 // Stand-in, not the game: plain recording versions of the ImGui, Vulkan and renderer types the mod
-// calls (see /work/shared/STUBS.md sections 3, 4 and 5-7). Nothing here draws; every call is
+// calls (see ../shared/STUBS.md sections 3, 4 and 5-7). Nothing here draws; every call is
 // recorded in public lists or counters so tests can read what the mod asked for.
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
