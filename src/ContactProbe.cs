@@ -2,7 +2,7 @@
  * Harmony postfixes on PartContactLoad's BeginPass and Report run on the physics thread. BeginPass
  * finds the body handle of the vehicle the collider overlay shows and of the sled's watched
  * target, and queues pose snapshots of the target and of its static collider. Report then filters
- * each contact against those stored handles, forwarding overlaps on the shown body to ColliderView
+ * each contact against those stored handles and their sims, forwarding overlaps on the shown body to ColliderView
  * and queuing hits on the watched body. Drain runs on the render thread, empties the three
  * concurrent queues and writes them to the log in track and launcher coordinates. BeginPass has to
  * run first in a pass, because Report only acts on handles it left behind.
@@ -50,6 +50,10 @@ internal static class ContactProbe
     /// </summary>
     private static ConstraintSim _sim;
     private static ConstraintSim _shownSim;
+    /// <summary>
+    /// The sim of the pass now running, so Report can tell another sim's equal handle values apart.
+    /// </summary>
+    private static ConstraintSim _pass;
     /// <summary>
     /// Overlaps seen on the watched body; Report stops queuing once this passes 30, and it resets
     /// only when no target is watched.
@@ -162,6 +166,7 @@ internal static class ContactProbe
             // Exceptions are logged here instead of escaping into the physics pass.
             try
             {
+                _pass = sim;
                 // The vehicle whose collider is being drawn, wherever the sled is.
                 var v = ColliderView.On ? Program.ControlledVehicle : null;
                 // The scan matches by reference and stops at the first hit; if the vehicle is not
@@ -233,7 +238,7 @@ internal static class ContactProbe
             try
             {
                 // The drawing's own vehicle: record every overlap, count them all.
-                if (summedDepth > 0f && body.Value == _shown && _shownSim is not null &&
+                if (summedDepth > 0f && body.Value == _shown && _shownSim is not null && _shownSim == _pass &&
                     _shownSim.HandleToState.TryGetValue(body, out var sv))
                 {
                     var bp = _shownSim.Simulation.Bodies[body].Pose;
@@ -242,7 +247,7 @@ internal static class ContactProbe
                         summedDepth);
                 }
                 // A summed depth of zero or less is not an overlap and is ignored.
-                if (body.Value != _body || _sim is null || summedDepth <= 0f) return;
+                if (body.Value != _body || _sim is null || _sim != _pass || summedDepth <= 0f) return;
                 // The count rises before the state lookup, so the 31st report and all later ones
                 // return here even if earlier lookups failed.
                 if (Interlocked.Increment(ref _hits) > 30) return;

@@ -73,7 +73,7 @@ public class CatapultJobs
     [Fact]
     public void SledPicksUpRunsReleasesAndProbes()
     {
-        var (o, docs) = Run.Host(null, "--seconds", "20", "--spawn", "CatapultTestRocket", "-3.0", "37.3556", "--press", "Colliders@1.5",
+        var (o, docs) = Run.Host(null, "--seconds", "20", "--spawn", "TestPlane", "0", "0", "--spawn", "CatapultTestRocket", "-3.0", "37.3556", "--press", "Colliders@1.5",
             "--show", "1.8", "--press", "Launch@2", "--spawn", "TestPlane@18.5", "-3.0", "37.3556");
         var log = File.ReadAllText(Path.Combine(docs, "logs", "LaunchCatapult.log"));
         Assert.Contains("sled: picked up 'CatapultTestRocket'", log);
@@ -81,6 +81,9 @@ public class CatapultJobs
         Assert.Contains("sled: picked up 'TestPlane'", log);
         Assert.Matches(@"probe: physics body at -600\.00 m past the release, -?0\.00 m left, 2\.00 m up", log);
         Assert.Contains("overlay text: on the sled: not collided", o);
+        // The plane far off, in a sim of its own with the same handle value, touches the ground: none of that is the held craft's.
+        Assert.DoesNotContain("probe: overlap", log);
+        Assert.Matches(@"overlay: \d+ lines; 0 rings", o);
         Assert.Contains("text: holding 'CatapultTestRocket'", o);
         Assert.Contains("text: KSC 15: 3865 m", o);
         Assert.Matches(@"perf over \d+ frames, ms a frame: lights", log);

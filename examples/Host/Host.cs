@@ -1,7 +1,8 @@
 // The start: does the StarMap loader's part (loads the mod with its assets, calls its StarMap
 // methods) and the game's part (a frame loop at about 60 frames a wall second: sim time, vehicle
-// steps, a physics pass with contacts against the ground and the nearest static, rendering and
-// GUI calls). The player's part comes from the flags below; what the game shows is printed.
+// steps, a physics pass a vehicle, each in a sim of its own, with contacts against the ground and
+// the nearest static, rendering and GUI calls). The player's part comes from the flags below;
+// what the game shows is printed.
 using System.Numerics;
 using System.Reflection;
 using System.Text.Json.Nodes;
@@ -141,7 +142,7 @@ static class Host
                 Console.WriteLine($"host: at {now:F1} s, windows [{string.Join(", ", ImGui.Windows)}], widgets [{string.Join(", ", ImGui.Widgets)}]");
                 foreach (var t in ImGui.Texts) Console.WriteLine("host: text: " + t);
                 var o = ImGuiHelper.Overlay;
-                Console.WriteLine($"host: overlay: {o.Lines.Count} lines; {cmd.Draws.Count} draws; {Program.LightSystem.Created.Count} lights");
+                Console.WriteLine($"host: overlay: {o.Lines.Count} lines; {o.Circles.Count} rings; {cmd.Draws.Count} draws; {Program.LightSystem.Created.Count} lights");
                 foreach (var t in o.Texts) Console.WriteLine("host: overlay text: " + t.Item3);
                 foreach (var v in Vehicle.All)
                 {
@@ -207,18 +208,17 @@ static class Host
     static Vector3 V(double3 d) => new((float)d.X, (float)d.Y, (float)d.Z);
     static Quaternion Q(doubleQuat q) => new((float)q.X, (float)q.Y, (float)q.Z, (float)q.W);
 
-    /// <summary>One physics pass: each vehicle's body, the ground under it and the nearest placed
-    /// static object with colliders; contacts are reported for craft corners below the ground
-    /// (within a 1 cm margin) or inside the static's boxes; then the vehicles move and rest on both.</summary>
+    /// <summary>One physics pass a vehicle, each in a sim of its own: its body, the ground under it and
+    /// the nearest placed static object with colliders; contacts are reported for craft corners below
+    /// the ground (within a 1 cm margin) or inside the static's boxes; then the vehicles move and rest on both.</summary>
     static void Physics(Celestial earth, double dt)
     {
-        var sim = new ConstraintSim();
-        var load = new PartContactLoad();
         var statics = earth.BodyTemplate.Locations.OfType<LandmarkReference>()
             .Where(l => l.GetStaticObject()?.CollisionShape.Exists == true).ToList();
-        var passes = new List<(Vehicle v, BodyHandle h, VehicleState s, LandmarkReference? pad)>();
+        var passes = new List<(Vehicle v, BodyHandle h, VehicleState s, LandmarkReference? pad, ConstraintSim sim)>();
         foreach (var v in Vehicle.All)
         {
+            var sim = new ConstraintSim();
             var s = new VehicleState(v) { Origin = { PositionBub = v.PositionCcf } };
             s.Kinematic.Body2Phys = v.Body2Ccf;
             var (lo, hi) = Span(Corners(v).Select(c => V(c - v.PositionCcf)));
@@ -229,11 +229,12 @@ static class Host
             var pad = statics.MinBy(l => (l.ForwardCcf * v.PositionCcf.Length() - v.PositionCcf).Length());
             if (pad != null && (pad.ForwardCcf * v.PositionCcf.Length() - v.PositionCcf).Length() > 1000) pad = null;
             if (pad != null) s.BepuHandles.StaticObjectCollider = sim.Simulation.AddStatic(PadPose(earth, pad, v.PositionCcf));
-            passes.Add((v, h, s, pad));
+            passes.Add((v, h, s, pad, sim));
         }
-        load.BeginPass(sim);
-        foreach (var (v, h, s, pad) in passes)
+        foreach (var (v, h, s, pad, sim) in passes)
         {
+            var load = new PartContactLoad();
+            load.BeginPass(sim);
             var body = new CollidableReference(CollidableMobility.Dynamic, h);
             foreach (var (c, local) in Corners(v).Zip(Local(v)))
             {
@@ -244,7 +245,7 @@ static class Host
                     load.Report(new CollidablePair(body, new CollidableReference(s.BepuHandles.StaticObjectCollider!.Value)), h, (float)d, up, local);
             }
         }
-        foreach (var (v, _, _, pad) in passes)
+        foreach (var (v, _, _, pad, _) in passes)
         {
             v.Move(dt);
             if (pad == null) continue;
