@@ -101,20 +101,20 @@ internal static class ContactProbe
             var o = best?.GetStaticObject();
             if (o is not null)
             {
-                double3 fwd = default, east = default, north = default;
-                best.GetAxesCcf(ref fwd, ref east, ref north);
+                double3 up = default, east = default, north = default;
+                best.GetAxesCcf(ref up, ref east, ref north);
                 // Ground point under the site, at mean radius plus terrain height along the site's
                 // direction, raised by the object's GroundOffset; the pad offset is then split
                 // along up, east and north.
                 var bedCenter = best.ForwardCcf * (c.MeanRadius + c.GetTerrainHeightFromDirCcf(best.ForwardCcf, true))
-                              + fwd * o.GroundOffset;
+                              + up * o.GroundOffset;
                 var d0 = p.PositionCcf - bedCenter;
                 var axisX = Double3Ex.Transform(new double3(1, 0, 0), p.Orientation);
                 // The dot product is clamped so rounding can't push Acos out of range; a dot of
                 // 0.9998 gives about 1.15 deg.
-                Log.Info($"probe: track boxes of {((KeyedTemplate)best).Key} placed {double3.Dot(d0, fwd):F2} m up, " +
+                Log.Info($"probe: track boxes of {best.Key} placed {double3.Dot(d0, up):F2} m up, " +
                          $"{double3.Dot(d0, east):F2} m east, {double3.Dot(d0, north):F2} m north of the drawn object; " +
-                         $"its x axis is {Math.Acos(Math.Clamp(double3.Dot(axisX, fwd), -1, 1)) * 180 / Math.PI:F2} deg off up");
+                         $"its x axis is {Math.Acos(Math.Clamp(double3.Dot(axisX, up), -1, 1)) * 180 / Math.PI:F2} deg off up");
             }
         }
 

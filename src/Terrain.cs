@@ -51,7 +51,7 @@ internal static class StaticSites
     public static void DrawHidden(IViewport viewport, int frameIndex)
     {
         // Each site passes two range tests and a visibility test, then gets a local-to-world
-        // matrix built from its east, north and outward axes.
+        // matrix built from its outward, east and north axes.
         var earth = _earth;
         if (earth == null || Ours.Count == 0) return;
         var camera = viewport.GetCamera();
@@ -88,15 +88,15 @@ internal static class StaticSites
             // DrawnRange.
             var sea = camera.EclToEgo(earth.GetSurfacePositionEclFromCce(up, true));
             if (sea.Length() > DrawnRange) continue;
-            double3 ec = default, nc = default, uc = default;
-            lm.GetAxesCcf(ref ec, ref nc, ref uc);
+            double3 uc = default, ec = default, nc = default;
+            lm.GetAxesCcf(ref uc, ref ec, ref nc);
+            var outward = uc.Transform(ccf2cce);
             var east = ec.Transform(ccf2cce);
             var north = nc.Transform(ccf2cce);
-            var outward = uc.Transform(ccf2cce);
-            sea += east * site.GroundOffset;
-            // The first three rows carry the east, north and outward axes and the last row the
+            sea += outward * site.GroundOffset;
+            // The first three rows carry the outward, east and north axes and the last row the
             // camera-relative position.
-            double4x4 ltw = new(east.X, east.Y, east.Z, 0, north.X, north.Y, north.Z, 0, outward.X, outward.Y, outward.Z, 0,
+            double4x4 ltw = new(outward.X, outward.Y, outward.Z, 0, east.X, east.Y, east.Z, 0, north.X, north.Y, north.Z, 0,
                 sea.X, sea.Y, sea.Z, 1);
             site.UpdateRenderData(viewport, frameIndex, ref ltw);
         }
