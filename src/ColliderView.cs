@@ -156,10 +156,9 @@ internal static class ColliderView
         }
 
         _now += dt;
-        (double3 Ccf, float Depth) contact;
         // Marks are stamped with _now when they are drained, not when the hit was queued, and the
         // queue is drained even while the view is off.
-        while (ContactQueue.TryDequeue(out contact))
+        while (ContactQueue.TryDequeue(out var contact))
             Marks.Add(new Mark(contact.Ccf, contact.Depth, _now));
         // Drops marks older than three seconds of summed dt.
         Marks.RemoveAll(m => _now - m.Time > 3);
@@ -189,16 +188,16 @@ internal static class ColliderView
     /// and `Collider2Asmb` the rotation about that centre.
     static Boxes Read(LandmarkReference lm, StaticObject so, Celestial earth)
     {
-        // cs holds box corners, cs2 box centres and hs box radii.
-        var cs = new List<double3>();
-        var cs2 = new List<double3>();
-        var hs = new List<double>();
+        // Box corners, centres and radii.
+        var corners = new List<double3>();
+        var centres = new List<double3>();
+        var radii = new List<double>();
 
         // Hulls in their own lists: only edges and the bounding sphere are kept.
-        var es = new List<double3>();
-        var start = new List<int> { 0 };
-        var hc = new List<double3>();
-        var hr = new List<double>();
+        var hullEdges = new List<double3>();
+        var hullStart = new List<int> { 0 };
+        var hullCentres = new List<double3>();
+        var hullRadii = new List<double>();
         foreach (var m in so.Template.Colliders)
         foreach (var c in m.Colliders)
             if (c is ConvexHullColliderTemplate hull)
@@ -215,11 +214,11 @@ internal static class ColliderView
                     c0 /= p.Length;
                     double r = 0;
                     foreach (var v in p) r = Math.Max(r, (v - c0).Length());
-                    AddHullEdges(p, es);
+                    AddHullEdges(p, hullEdges);
                     // The end of this hull's edges is the start of the next hull's edges.
-                    start.Add(es.Count);
-                    hc.Add(c0);
-                    hr.Add(r);
+                    hullStart.Add(hullEdges.Count);
+                    hullCentres.Add(c0);
+                    hullRadii.Add(r);
                 }
                 catch (Exception e)
                 {
@@ -238,27 +237,27 @@ internal static class ColliderView
                     var p = new double3((i & 1) != 0 ? half.X : -half.X,
                                         (i & 2) != 0 ? half.Y : -half.Y,
                                         (i & 4) != 0 ? half.Z : -half.Z);
-                    cs.Add(c0 + Double3Ex.Transform(p, rot));
+                    corners.Add(c0 + Double3Ex.Transform(p, rot));
                 }
 
                 // For a 2×2×1 box, half is (1, 1, 0.5), so its radius is 1.5.
-                cs2.Add(c0);
-                hs.Add(half.Length());
+                centres.Add(c0);
+                radii.Add(half.Length());
             }
 
         // GroundCcf is the terrain surface along the landmark's forward direction, and Extent is
         // the farthest stored point from the object's origin, which widens the range cut in Draw.
         return new Boxes
         {
-            Corners = cs.ToArray(),
-            Centres = cs2.ToArray(),
-            Radii = hs.ToArray(),
-            HullEdges = es.ToArray(),
-            HullStart = start.ToArray(),
-            HullCentres = hc.ToArray(),
-            HullRadii = hr.ToArray(),
+            Corners = corners.ToArray(),
+            Centres = centres.ToArray(),
+            Radii = radii.ToArray(),
+            HullEdges = hullEdges.ToArray(),
+            HullStart = hullStart.ToArray(),
+            HullCentres = hullCentres.ToArray(),
+            HullRadii = hullRadii.ToArray(),
             GroundCcf = lm.ForwardCcf * (earth.MeanRadius + earth.GetTerrainHeightFromDirCcf(lm.ForwardCcf, true)),
-            Extent = Math.Max(cs.Count == 0 ? 0 : cs.Max(c => c.Length()), es.Count == 0 ? 0 : es.Max(e => e.Length())),
+            Extent = Math.Max(corners.Count == 0 ? 0 : corners.Max(c => c.Length()), hullEdges.Count == 0 ? 0 : hullEdges.Max(e => e.Length())),
         };
     }
 
@@ -410,25 +409,25 @@ internal static class ColliderView
             if (ship != null && ds < reachSq) { reachSq = ds; reaches = lm; }
         }
 
-        double3 gu = default, ge = default, gn = default;
+        double3 upCcf = default, eastCcf = default, northCcf = default;
         foreach (var lm in StaticSites.Placed)
         {
             if (!Cache.TryGetValue(lm, out var boxes) || (boxes.Centres.Length == 0 && boxes.HullCentres.Length == 0)) continue;
-            var gd = lm.GetStaticObject();
-            lm.GetAxesCcf(ref gu, ref ge, ref gn);
+            var so = lm.GetStaticObject();
+            lm.GetAxesCcf(ref upCcf, ref eastCcf, ref northCcf);
             // The object's origin in the camera frame: its ground point raised GroundOffset along
             // the up axis.
-            var ggo = Ego(boxes.GroundCcf + gu * gd.GroundOffset);
+            var origin = Ego(boxes.GroundCcf + upCcf * so.GroundOffset);
             // Extent lets an object count whose origin is past Range but whose parts reach inside
             // it.
-            if (ggo.Length() > Range + boxes.Extent) continue;
+            if (origin.Length() > Range + boxes.Extent) continue;
 
             // World to camera frame once per object: a rotation of its own basis and a translation.
-            var u = Double3Ex.Transform(gu, ccf2Cce);
-            var e = Double3Ex.Transform(ge, ccf2Cce);
-            var n = Double3Ex.Transform(gn, ccf2Cce);
+            var u = Double3Ex.Transform(upCcf, ccf2Cce);
+            var e = Double3Ex.Transform(eastCcf, ccf2Cce);
+            var n = Double3Ex.Transform(northCcf, ccf2Cce);
             // Local X, Y and Z go along the object's up, east and north axes.
-            double3 FromProp(double3 local) => ggo + u * local.X + e * local.Y + n * local.Z;
+            double3 FromProp(double3 local) => origin + u * local.X + e * local.Y + n * local.Z;
             bool holds = lm == reaches;
             for (int i = 0; i < boxes.Centres.Length; i++)
             {
