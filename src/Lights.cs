@@ -10,8 +10,11 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Reflection;
+using System.Text.Json.Nodes;
 using Brutal.Numerics;
 using HarmonyLib;
 using KSA;
@@ -77,18 +80,18 @@ internal static class Lights
     /// </summary>
     private enum Kind : byte { Omni, Dir, Spot, Lamp, Guard, Flash, Papi, Beacon }
 
-    /// <summary>The lamp colours. Lamp is the colour of the real lights.</summary>
+    /// <summary>The lamp colours. LampColor is the colour of the real lights.</summary>
     private static readonly float3 White = new(1f, 0.95f, 0.84f),
         Red = new(1f, 0.06f, 0.03f), Green = new(0.08f, 1f, 0.3f),
         Yellow = new(1f, 0.72f, 0.06f), Blue = new(0.1f, 0.25f, 1f),
-        Lamp = new(1f, 0.94f, 0.84f);
+        LampColor = new(1f, 0.94f, 0.84f);
 
     /// <summary>
     /// One lamp. A and B depend on the kind: Guard uses A as a phase offset, Flash uses A as its
     /// period in seconds and B as a phase, and Papi uses A as its path angle and B as its side
     /// angle in degrees. Group stays -1 except for floods.
     /// </summary>
-    private struct L
+    private struct Lamp
     {
         public Kind Kind;
         public Class Class;
@@ -111,7 +114,7 @@ internal static class Lights
     {
         public required LandmarkReference Landmark;
         public required string Id;
-        public L[] Lights = [];
+        public Lamp[] Lights = [];
         public Group[] Groups = [];
     }
 
@@ -170,10 +173,10 @@ internal static class Lights
             return;
         }
         // The invariant culture makes "1.5" parse the same in every locale.
-        var inv = System.Globalization.CultureInfo.InvariantCulture;
+        var inv = CultureInfo.InvariantCulture;
         // Keyed by the first field, so the main list and the extras for the same object merge into
         // one list, the main file's lamps first.
-        var by = new Dictionary<string, List<L>>(StringComparer.Ordinal);
+        var byObject = new Dictionary<string, List<Lamp>>(StringComparer.Ordinal);
         int bad = 0;
         var all = new List<string>();
         if (file is not null) all.AddRange(File.ReadAllLines(file));
@@ -188,7 +191,7 @@ internal static class Lights
             float f(int i) => float.Parse(p[i], inv);
             // Lines with fewer than 12 fields or an unknown kind are counted and skipped.
             if (p.Length < 12 || !Enum.TryParse(p[1], true, out Kind kind)) { bad++; continue; }
-            var l = new L {
+            var l = new Lamp {
                 Kind = kind,
                 Color = p[2] switch { "red" => Red, "green" => Green, "yellow" => Yellow, "blue" => Blue, _ => White },
                 Pos = new double3(f(3), f(4), f(5)),
@@ -241,13 +244,13 @@ internal static class Lights
             }
             // Names that match no placed object stay in the dictionary and are only counted in the
             // log.
-            if (!by.TryGetValue(p[0], out var list)) by[p[0]] = list = [];
+            if (!byObject.TryGetValue(p[0], out var list)) byObject[p[0]] = list = [];
             list.Add(l);
         }
         int groups = 0, real = 0;
         // Only placed landmarks with a lamp list become sites.
         foreach (var lm in StaticSites.Placed) {
-            if (!by.TryGetValue(lm.Key, out var ls)) continue;
+            if (!byObject.TryGetValue(lm.Key, out var ls)) continue;
             var s = new Site { Landmark = lm, Id = lm.Key, Lights = [.. ls] };
             s.Groups = MakeGroups(s.Lights);
             groups += s.Groups.Length;
@@ -259,7 +262,7 @@ internal static class Lights
         _earth = earth;
         Log.Info($"lights: {_total} on {Sites.Count} objects ({real} light the ground, in {groups} groups)"
                  + (bad > 0 ? $"; {bad} lines not understood" : "")
-                 + (by.Count > Sites.Count ? $"; {by.Count - Sites.Count} objects of the list are not placed" : ""));
+                 + (byObject.Count > Sites.Count ? $"; {byObject.Count - Sites.Count} objects of the list are not placed" : ""));
     }
 
     /// <summary>
@@ -268,7 +271,7 @@ internal static class Lights
     /// from the centre plus 1.3 times the largest member range. Two floods at Y = 10 and Y = 50
     /// with ranges 60 and 80 give centre 30 and range 20 + 104 = 124.
     /// </summary>
-    private static Group[] MakeGroups(L[] lights)
+    private static Group[] MakeGroups(Lamp[] lights)
     {
         // The loop indexes the array, so each group number goes into the stored lamp and
         // not into a copy.
@@ -354,10 +357,10 @@ internal static class Lights
         double exp = GameSettings.Current.Graphics.TonemapExposure;
         // The ratio of the exposure setting to the current tonemap exposure, clamped to [0.05, 1]
         // and raised to EyeComp. A setting of 1 against a current value of 4 gives 0.25.
-        double comp = exp > 1e-4 ? Math.Pow(Math.Clamp(exp / Math.Max((double)Program.TonemapData.TonemapExposure, 1e-4), 0.05, 1), Tune.EyeComp) : 1;
+        double comp = exp > 1e-4 ? Math.Pow(Math.Clamp(exp / Math.Max(Program.TonemapData.TonemapExposure, 1e-4), 0.05, 1), Tune.EyeComp) : 1;
         // Each site finds day or night from its own Sun angle. The level is the smoothed
         // on/off value.
-        double3 ue = -Double3Ex.Normalized(earth.GetPositionEcl());
+        double3 toSun = -Double3Ex.Normalized(earth.GetPositionEcl());
         double near = double.MaxValue;
         double t = Clock.Elapsed.TotalSeconds;
         Near.Clear();
@@ -375,7 +378,7 @@ internal static class Lights
             if (dg > 250000) continue;
             // The Sun's elevation above the site's horizon: a dot product of 0.0698 gives about
             // 4°.
-            double deg = Math.Asin(Math.Clamp(double3.Dot(up, ue), -1, 1)) * 180 / Math.PI;
+            double deg = Math.Asin(Math.Clamp(double3.Dot(up, toSun), -1, 1)) * 180 / Math.PI;
             double level = Tune.Force >= 0
                 ? Math.Clamp(Tune.Force, 0, 1)
                 : 1 - Smooth(Tune.FullBelowDeg, Tune.OnBelowDeg, deg);
@@ -396,12 +399,12 @@ internal static class Lights
                 g.W = Smooth(Tune.RealRange * 0.7, Tune.RealRange, gd);
                 if (g.W <= 0 || gd >= Tune.FarRange) continue;
                 double fade = 1 - Smooth(Tune.FarRange * 0.7, Tune.FarRange, gd);
-                float gg = (float)(g.Strength * Tune.FarScale * Tune.LightScale * level * g.W * fade);
+                float strength = (float)(g.Strength * Tune.FarScale * Tune.LightScale * level * g.W * fade);
                 // Group lights weaker than 0.5 are not created.
-                if (gg <= 0.5f) continue;
+                if (strength <= 0.5f) continue;
                 // The spot sits 12 m above the centre and points down along -ax; its range grows
                 // by the same 12 m so that it reaches the ground.
-                Program.LightSystem.CreateLightInstance(Light.CreateSpotLight(gp + ax * 12, -ax, g.Range * Tune.RangeScale + 12f, 1.5f, 1.1f, Lamp, gg, 0), viewport);
+                Program.LightSystem.CreateLightInstance(Light.CreateSpotLight(gp + ax * 12, -ax, g.Range * Tune.RangeScale + 12f, 1.5f, 1.1f, LampColor, strength, 0), viewport);
                 if (main) _far++;
             }
             // Each lamp with strength gets a real light. Only the nearest RealMax of them
@@ -419,11 +422,11 @@ internal static class Lights
                 {
                     // Floods follow their group's W, which the group loop above has just set for
                     // this frame; other lamps fade out between 180 and 260 m.
-                    double nearg = kl.Group >= 0 ? (1 - s.Groups[kl.Group].W) : 1 - Smooth(180, 260, dl);
-                    float str = (float)(kl.Strength * Tune.LightScale * level * nearg);
+                    double nearWeight = kl.Group >= 0 ? (1 - s.Groups[kl.Group].W) : 1 - Smooth(180, 260, dl);
+                    float str = (float)(kl.Strength * Tune.LightScale * level * nearWeight);
                     if (str > 0.05f) Near.Add((dl, kl.Kind == Kind.Spot
-                        ? Light.CreateSpotLight(p + dir * 0.05, dir, kl.Range * Tune.RangeScale, kl.Outer, kl.Inner, Lamp, str, 0)
-                        : Light.CreatePointLight(p, kl.Range * Tune.RangeScale, Lamp, str, 0)));
+                        ? Light.CreateSpotLight(p + dir * 0.05, dir, kl.Range * Tune.RangeScale, kl.Outer, kl.Inner, LampColor, str, 0)
+                        : Light.CreatePointLight(p, kl.Range * Tune.RangeScale, LampColor, str, 0)));
                 }
                 // Only the main camera draws the glows.
                 if (!main) continue;
@@ -437,7 +440,7 @@ internal static class Lights
                     case Kind.Dir: mul = Smooth(-0.05, 0.3, double3.Dot(dir, d)); break;
                     case Kind.Spot: mul = Smooth(-0.02, 0.45, double3.Dot(dir, d)); break;
                     case Kind.Guard: mul = Frac(t + kl.A) < 0.5 ? 1 : 0; break;
-                    case Kind.Flash: { double per = Math.Max((double)kl.A, 0.1); mul = Frac(t / per - kl.B) * per < 0.08 ? 3 : 0; break; }
+                    case Kind.Flash: { double per = Math.Max(kl.A, 0.1); mul = Frac(t / per - kl.B) * per < 0.08 ? 3 : 0; break; }
                     case Kind.Beacon: { double ph = Frac(t / 2.5); mul = ph < 0.08 || (ph >= 0.5 && ph < 0.58) ? 1 : 0; if (ph >= 0.5) col = White; break; }
                     case Kind.Papi:
                         // Red below the nominal path, white above: the colour of the lamp you see.
@@ -456,7 +459,7 @@ internal static class Lights
                 }
                 if (mul <= 0) continue;
                 // For floods, reach and glow scale with Size / 0.47, so size 0.94 doubles both.
-                var (reach, dot) = kl.Class switch
+                var (reach, glow) = kl.Class switch
                 {
                     Class.Runway => (Tune.RunwayReach, Tune.RunwayGlow),
                     Class.Taxi => (Tune.TaxiReach, Tune.TaxiGlow),
@@ -465,16 +468,15 @@ internal static class Lights
                     Class.Beacon => (Tune.BeaconReach, Tune.BeaconGlow),
                     _ => (Tune.LampReach, Tune.LampGlow),
                 };
-                float px = reach, bright = dot;
                 // The area is 1 inside reach, then reach² / dist²: at twice the reach it is 0.25.
-                double area = Math.Min(1, px * px / (dl * dl));
+                double area = Math.Min(1, reach * reach / (dl * dl));
                 float gain = (float)(Tune.Gain * comp * level * mul * area);
                 // Glows whose gain is below 0.004 are dropped.
                 if (gain < 0.004f) continue;
                 // The glow moves toward the eye by Bias, but never more than half the distance to
                 // the lamp.
-                double3 lit = p + d * Math.Min((double)kl.Bias, dl * 0.5);
-                LightPoints.Add(new float3((float)lit.X, (float)lit.Y, (float)lit.Z), bright, col * gain, Tune.MinPx);
+                double3 lit = p + d * Math.Min(kl.Bias, dl * 0.5);
+                LightPoints.Add(new float3((float)lit.X, (float)lit.Y, (float)lit.Z), glow, col * gain, Tune.MinPx);
             }
         }
         if (Near.Count > 0)
@@ -506,9 +508,9 @@ internal static class Lights
         {
             // Only an overload with exactly this signature matches.
             var register = bridge.GetMethod("Register",
-                [typeof(string), typeof(Func<System.Text.Json.Nodes.JsonObject, System.Text.Json.Nodes.JsonObject>), typeof(string)]);
+                [typeof(string), typeof(Func<JsonObject, JsonObject>), typeof(string)]);
             if (register is null) { Log.Warn("KsaBridge has no Register(string, Func, string): the lights command is not offered"); return; }
-            register.Invoke(null, ["lights", (Func<System.Text.Json.Nodes.JsonObject, System.Text.Json.Nodes.JsonObject>)Command,
+            register.Invoke(null, ["lights", (Func<JsonObject, JsonObject>)Command,
                 "LaunchCatapult site lights: with no args reads their state; any Tune name sets it, e.g. Force (1 on, 0 off, -1 by the Sun), Gain, MinPx, RunwayReach, FloodGlow, RealRange, RealMax, LightScale, RangeScale, FarScale, FarRange"]);
             Log.Info("KsaBridge found: lights registered");
         }
@@ -521,22 +523,22 @@ internal static class Lights
     /// not_understood. With no arguments nothing changes, and {"force": 1} sets Force to 1. It
     /// always returns the current state.
     /// </summary>
-    private static System.Text.Json.Nodes.JsonObject Command(System.Text.Json.Nodes.JsonObject args)
+    private static JsonObject Command(JsonObject args)
     {
-        var notUnderstood = new System.Text.Json.Nodes.JsonArray();
+        var notUnderstood = new JsonArray();
         foreach (var (name, node) in args)
         {
-            var field = typeof(Tune).GetFields(System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Static)
+            var field = typeof(Tune).GetFields(BindingFlags.Public | BindingFlags.Static)
                                     .FirstOrDefault(x => string.Equals(x.Name, name, StringComparison.OrdinalIgnoreCase));
             if (field is null || node is null) notUnderstood.Add(name);
             else
                 try { field.SetValue(null, (float)node.GetValue<double>()); }
                 catch (Exception) { notUnderstood.Add(name); }
         }
-        var now = new System.Text.Json.Nodes.JsonObject();
-        foreach (var f in typeof(Tune).GetFields(System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Static))
+        var now = new JsonObject();
+        foreach (var f in typeof(Tune).GetFields(BindingFlags.Public | BindingFlags.Static))
             now[f.Name] = Math.Round((float)f.GetValue(null)!, 3);
-        var read = new System.Text.Json.Nodes.JsonObject
+        var read = new JsonObject
         {
             ["objects"] = Sites.Count, ["lights"] = _total,
             ["sun_deg"] = Math.Round(_sunDeg, 1), ["level"] = Math.Round(_level, 2),
