@@ -25,7 +25,7 @@ namespace LaunchCatapult;
 [StarMapMod]
 public sealed class CatapultMod
 {
-    private static readonly string UserDir = Path.Combine(Constants.DocumentsFolderPath);
+    private static readonly string UserDir = Constants.DocumentsFolderPath;
     // A terrain request reads 'name lat0 lon0 half_m res_m'; the grid it asks for
     // is sampled a few milliseconds a frame and written to OutDir.
     private static readonly string RequestPath =

@@ -10,6 +10,7 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Globalization;
+using System.IO;
 using System.Linq;
 using System.Text;
 using Brutal.Numerics;
@@ -43,11 +44,7 @@ internal static partial class Clutter
     /// Centre on the mean-radius sphere in body-centred metres, with the radius squared so Inside
     /// needs no square root.
     /// </summary>
-    private readonly record struct Circle(double3 P, double R2)
-    {
-        public double3 P { get; init; } = P;
-        public double R2 { get; init; } = R2;
-    }
+    private readonly record struct Circle(double3 P, double R2);
 
     /// <summary>One ecotype's mask at one physics grid resolution.</summary>
     private sealed class Mask
@@ -152,8 +149,6 @@ internal static partial class Clutter
         }
     }
 
-    // Model
-
     private static bool Load(Celestial earth)
     {
         string? path = StaticSites.FindFile("LaunchCatapultClear.txt");
@@ -175,8 +170,8 @@ internal static partial class Clutter
         // A second list, for the cape, is read where there is one.
         var list = new List<Circle>();
         string? capePath = StaticSites.FindFile("LaunchCatapultCapeClear.txt");
-        string[] capeLines = capePath is null ? [] : System.IO.File.ReadAllLines(capePath);
-        foreach (string raw in System.IO.File.ReadAllLines(path).Concat(capeLines))
+        string[] capeLines = capePath is null ? [] : File.ReadAllLines(capePath);
+        foreach (string raw in File.ReadAllLines(path).Concat(capeLines))
         {
             string s = raw.Trim();
             if (s.Length == 0 || s[0] == '#') continue;
@@ -337,7 +332,7 @@ internal static partial class Clutter
         {
             var e = GroundClutterRenderer.ExclusionData.AllIncluded;
             int n = 0;
-            for (uint k = 0; k < Math.Min((uint)(Edge * Edge), 256u); k++)
+            for (uint k = 0; k < Edge * Edge; k++)
             {
                 // A slot is excluded when its direction scaled to the mean radius is inside any
                 // circle. Its bit is cleared in word k/32, bit k%32; slot 37, for instance, clears
@@ -398,19 +393,18 @@ internal static partial class Clutter
     /// the slot.</summary>
     internal static double3 InstanceDir(CubeCellGrid.Cell cell, uint subCellId, int res)
     {
-        const int res2 = Edge;
         // Slot k sits in column k % 16 and row k / 16, so slot 37 is column 5, row 2. Its position
         // is the centre of that sub-square plus a hashed offset of (random − 0.5) × 2/16. The
         // cell-local UV is then scaled by the face resolution, with Y measured down from the
         // cell's top edge.
-        uint col = subCellId % (uint)res2, row = subCellId / (uint)res2;
+        uint col = subCellId % Edge, row = subCellId / Edge;
         uint seed = (uint)(cell.X * 0x1F123BB5 ^ cell.Y * 0x5BD1E995);
         uint vx = (col * 0x11 + row * 0x83) ^ seed;
         uint vy = (col * 0x10D + row * 0x17) ^ (seed * 0x9E3779B9);
         float random1 = Pcg32(vx ^ 0x7F4A7C15, vy ^ 0x7F4A7C15) * 2.3283064E-10f;
         float random2 = Pcg32(vx ^ 0x2545F491, vy ^ 0x2545F491) * 2.3283064E-10f;
-        float jx = (col + 0.5f) / res2 + (random1 - 0.5f) / res2 * 2;
-        float jy = (row + 0.5f) / res2 + (random2 - 0.5f) / res2 * 2;
+        float jx = (col + 0.5f) / Edge + (random1 - 0.5f) / Edge * 2;
+        float jy = (row + 0.5f) / Edge + (random2 - 0.5f) / Edge * 2;
         double cellX = (cell.X + (double)jx) / res;
         double cellY = (cell.Y + 1 - (double)jy) / res;
         return CubeCellGrid.QscUvToDirection(cell.FaceId, new double2(cellX, cellY));
@@ -420,8 +414,7 @@ internal static partial class Clutter
     {
         uint rot = ((vx >> 28) + (vy >> 2)) & 31u;
         uint s = vx * 1664525u + 1013904223u;
-        // Edge serves here as a shift of 16 bits.
-        s ^= s >> Edge;
+        s ^= s >> 16;
         s *= 2246822519u;
         return (s << (int)rot) | (s >> (32 - (int)rot));
     }

@@ -3,6 +3,7 @@
  * registered spot of its body is turned to the place's heading, set with its lowest gear point
  * LayGap above the deck and put at rest on the turning ground.
  */
+using System;
 using System.Linq;
 using Brutal.Numerics;
 using KSA;
@@ -20,7 +21,7 @@ internal static partial class Runway
         {
             if ((vehicle.PositionCcf - at).Length() > CaptureRadius) continue;
             // The lowest point along craft +Z: of the gear parts, or of all parts where there is no gear.
-            var gear = vehicle.Parts.Where(p => p.Id.StartsWith(GearPrefix, System.StringComparison.Ordinal)).ToList();
+            var gear = vehicle.Parts.Where(p => p.Id.StartsWith(GearPrefix, StringComparison.Ordinal)).ToList();
             var low = (gear.Count > 0 ? gear : vehicle.Parts.ToList()).Select(p => p.MinAsmb.Z).DefaultIfEmpty(0).Min();
             var pos = at + up * (LayGap - low);
             var moved = double3.Dot(pos - vehicle.PositionCcf, up);

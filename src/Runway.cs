@@ -196,7 +196,7 @@ internal static partial class Runway
             {
                 Key = SiteId,
                 IsLaunchPad = true,
-                StaticObjectReference = StaticSites.Ref($"LC_RunwaySite"),
+                StaticObjectReference = StaticSites.Ref("LC_RunwaySite"),
                 Latitude = new RadianReference { Radians = Math.Asin(up.Z) },
                 Longitude = new RadianReference { Radians = Math.Atan2(up.Y, up.X) },
             };
