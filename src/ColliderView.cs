@@ -365,7 +365,7 @@ internal static class ColliderView
         var ship = Program.ControlledVehicle;
         double3 shipEgo = default, fromCce = default;
         double reach = 0;
-        LandmarkReference reaches = null;
+        LandmarkReference nearest = null;
 
         // With no controlled ship on this planet, fromCce stays at the planet's centre, about one
         // planet radius from any ground point, so no object comes within 300 m and none is lit.
@@ -406,7 +406,7 @@ internal static class ColliderView
             var ds = d.LengthSquared();
             // Ground points are compared without GroundOffset, and only ground points under 300 m
             // away can win.
-            if (ship != null && ds < reachSq) { reachSq = ds; reaches = lm; }
+            if (ship != null && ds < reachSq) { reachSq = ds; nearest = lm; }
         }
 
         double3 upCcf = default, eastCcf = default, northCcf = default;
@@ -428,7 +428,7 @@ internal static class ColliderView
             var n = Double3Ex.Transform(northCcf, ccf2Cce);
             // Local X, Y and Z go along the object's up, east and north axes.
             double3 FromProp(double3 local) => origin + u * local.X + e * local.Y + n * local.Z;
-            bool holds = lm == reaches;
+            bool isNearest = lm == nearest;
             for (int i = 0; i < boxes.Centres.Length; i++)
             {
                 var o = FromProp(boxes.Centres[i]);
@@ -441,10 +441,10 @@ internal static class ColliderView
                 bool hit = false;
                 // A box is in reach when the gap between its sphere surface and the ship is under
                 // reach.
-                if (holds && !lofted) { var dd = o - shipEgo; hit = dd.Length() - boxes.Radii[i] < reach; }
+                if (isNearest && !lofted) { var dd = o - shipEgo; hit = dd.Length() - boxes.Radii[i] < reach; }
                 // InReach wins over Active, which wins over Idle.
-                var color = hit ? InReach : holds ? Active : Idle;
-                var thick = hit ? 2.5f : holds ? 1.5f : 1f;
+                var color = hit ? InReach : isNearest ? Active : Idle;
+                var thick = hit ? 2.5f : isNearest ? 1.5f : 1f;
 
                 bool ok = true;
                 for (int k = 0; k < 8 && ok; k++)
@@ -467,10 +467,10 @@ internal static class ColliderView
                 // Same cuts as for boxes: range first, then the sphere must be in front of the
                 // camera.
                 if (double3.Dot(o, fwd) < boxes.HullRadii[i] + 1) continue;
-                bool holdsHull = false;
-                if (holds && !lofted) { var dd = o - shipEgo; holdsHull = dd.Length() - boxes.HullRadii[i] < reach; }
-                var color = holdsHull ? InReach : holds ? HullActive : HullIdle;
-                float thick = holdsHull ? 2.5f : holds ? 1.5f : 1f;
+                bool hullHit = false;
+                if (isNearest && !lofted) { var dd = o - shipEgo; hullHit = dd.Length() - boxes.HullRadii[i] < reach; }
+                var color = hullHit ? InReach : isNearest ? HullActive : HullIdle;
+                float thick = hullHit ? 2.5f : isNearest ? 1.5f : 1f;
                 // Edges are stored as endpoint pairs, hence the step of two.
                 for (int e0 = boxes.HullStart[i]; e0 < boxes.HullStart[i + 1]; e0 += 2)
                 {

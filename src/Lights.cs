@@ -409,24 +409,24 @@ internal static class Lights
             }
             // Each lamp with strength gets a real light. Only the nearest RealMax of them
             // are kept.
-            foreach (var kl in s.Lights)
+            foreach (var lamp in s.Lights)
             {
-                double3 p = egoU + ax * kl.Pos.X + ay * kl.Pos.Y + az * kl.Pos.Z;
+                double3 p = egoU + ax * lamp.Pos.X + ay * lamp.Pos.Y + az * lamp.Pos.Z;
                 double dl = p.Length();
                 // This also keeps the division on the next line well away from zero.
                 if (dl < 0.2) continue;
                 double3 d = p * (-1 / dl);              // light -> eye
                 // The light's axis is the lamp's own direction, in world axes.
-                double3 dir = ax * kl.Dir.X + ay * kl.Dir.Y + az * kl.Dir.Z;
-                if (kl.Strength > 0)
+                double3 dir = ax * lamp.Dir.X + ay * lamp.Dir.Y + az * lamp.Dir.Z;
+                if (lamp.Strength > 0)
                 {
                     // Floods follow their group's W, which the group loop above has just set for
                     // this frame; other lamps fade out between 180 and 260 m.
-                    double nearWeight = kl.Group >= 0 ? (1 - s.Groups[kl.Group].W) : 1 - Smooth(180, 260, dl);
-                    float str = (float)(kl.Strength * Tune.LightScale * level * nearWeight);
-                    if (str > 0.05f) Near.Add((dl, kl.Kind == Kind.Spot
-                        ? Light.CreateSpotLight(p + dir * 0.05, dir, kl.Range * Tune.RangeScale, kl.Outer, kl.Inner, LampColor, str, 0)
-                        : Light.CreatePointLight(p, kl.Range * Tune.RangeScale, LampColor, str, 0)));
+                    double nearWeight = lamp.Group >= 0 ? (1 - s.Groups[lamp.Group].W) : 1 - Smooth(180, 260, dl);
+                    float str = (float)(lamp.Strength * Tune.LightScale * level * nearWeight);
+                    if (str > 0.05f) Near.Add((dl, lamp.Kind == Kind.Spot
+                        ? Light.CreateSpotLight(p + dir * 0.05, dir, lamp.Range * Tune.RangeScale, lamp.Outer, lamp.Inner, LampColor, str, 0)
+                        : Light.CreatePointLight(p, lamp.Range * Tune.RangeScale, LampColor, str, 0)));
                 }
                 // Only the main camera draws the glows.
                 if (!main) continue;
@@ -434,24 +434,24 @@ internal static class Lights
                 // for 0.2 s and then white for 0.2 s, half a 2.5 s cycle later. Guard is lit for
                 // half of each second.
                 double mul = 1;
-                float3 col = kl.Color;
-                switch (kl.Kind)
+                float3 col = lamp.Color;
+                switch (lamp.Kind)
                 {
                     case Kind.Dir: mul = Smooth(-0.05, 0.3, double3.Dot(dir, d)); break;
                     case Kind.Spot: mul = Smooth(-0.02, 0.45, double3.Dot(dir, d)); break;
-                    case Kind.Guard: mul = Frac(t + kl.A) < 0.5 ? 1 : 0; break;
-                    case Kind.Flash: { double per = Math.Max(kl.A, 0.1); mul = Frac(t / per - kl.B) * per < 0.08 ? 3 : 0; break; }
+                    case Kind.Guard: mul = Frac(t + lamp.A) < 0.5 ? 1 : 0; break;
+                    case Kind.Flash: { double per = Math.Max(lamp.A, 0.1); mul = Frac(t / per - lamp.B) * per < 0.08 ? 3 : 0; break; }
                     case Kind.Beacon: { double ph = Frac(t / 2.5); mul = ph < 0.08 || (ph >= 0.5 && ph < 0.58) ? 1 : 0; if (ph >= 0.5) col = White; break; }
                     case Kind.Papi:
                         // Red below the nominal path, white above: the colour of the lamp you see.
                         double ang = Math.Asin(Math.Clamp(double3.Dot(d, ax), -1, 1)) * 180 / Math.PI;
                         // The colour turns over ±0.025° around A. With A = 3, 2.99° gives w = 0.3,
                         // mostly red.
-                        float w = (float)Math.Clamp((ang - kl.A) / 0.05 + 0.5, 0, 1);
+                        float w = (float)Math.Clamp((ang - lamp.A) / 0.05 + 0.5, 0, 1);
                         col = Red * (1 - w) + White * w;
                         // The unit shows only to the side that it faces. That side lies B
                         // degrees from z toward y.
-                        double ar = kl.B * Math.PI / 180;
+                        double ar = lamp.B * Math.PI / 180;
                         double3 side = az * Math.Cos(ar) + ay * Math.Sin(ar);
                         // Full at 1.5 when the lamp-to-eye direction has 0.3 or more along -side;
                         // nothing at 0.1 or less.
@@ -459,12 +459,12 @@ internal static class Lights
                 }
                 if (mul <= 0) continue;
                 // For floods, reach and glow scale with Size / 0.47, so size 0.94 doubles both.
-                var (reach, glow) = kl.Class switch
+                var (reach, glow) = lamp.Class switch
                 {
                     Class.Runway => (Tune.RunwayReach, Tune.RunwayGlow),
                     Class.Taxi => (Tune.TaxiReach, Tune.TaxiGlow),
                     Class.Obstacle => (Tune.ObstacleReach, Tune.ObstacleGlow),
-                    Class.Flood => (Tune.FloodReach * (kl.Size / 0.47f), Tune.FloodGlow * (kl.Size / 0.47f)),
+                    Class.Flood => (Tune.FloodReach * (lamp.Size / 0.47f), Tune.FloodGlow * (lamp.Size / 0.47f)),
                     Class.Beacon => (Tune.BeaconReach, Tune.BeaconGlow),
                     _ => (Tune.LampReach, Tune.LampGlow),
                 };
@@ -475,7 +475,7 @@ internal static class Lights
                 if (gain < 0.004f) continue;
                 // The glow moves toward the eye by Bias, but never more than half the distance to
                 // the lamp.
-                double3 lit = p + d * Math.Min(kl.Bias, dl * 0.5);
+                double3 lit = p + d * Math.Min(lamp.Bias, dl * 0.5);
                 LightPoints.Add(new float3((float)lit.X, (float)lit.Y, (float)lit.Z), glow, col * gain, Tune.MinPx);
             }
         }

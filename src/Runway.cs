@@ -111,7 +111,7 @@ internal static partial class Runway
                    + x * obj.GroundOffset;
         // The ray's start lies 400 m above the raw terrain in dir, taken relative to the piece's
         // reference point.
-        var dl = dir * (earth.MeanRadius + earth.GetTerrainHeightFromDirCcf(dir, true) + 400) - origin;
+        var offset = dir * (earth.MeanRadius + earth.GetTerrainHeightFromDirCcf(dir, true) + 400) - origin;
         ref var compound = ref ConstraintSim.ReadOnlyShapes
                                  .GetShape<BigCompound>(obj.CollisionShape.Index);
         const float cast = 450;
@@ -120,7 +120,7 @@ internal static partial class Runway
         // compound can be tested with an identity pose.
         var ray = new RayData
         {
-            Origin = new System.Numerics.Vector3((float)double3.Dot(dl, x), (float)double3.Dot(dl, y), (float)double3.Dot(dl, z)),
+            Origin = new System.Numerics.Vector3((float)double3.Dot(offset, x), (float)double3.Dot(offset, y), (float)double3.Dot(offset, z)),
             Direction = new System.Numerics.Vector3(-1, 0, 0),
         };
         float tMax = cast;

@@ -77,7 +77,7 @@ internal static class StaticSites
         {
             // Compares squared lengths so no square root is taken; a site farther than 160000 is
             // skipped before any other work.
-            if ((cam - _fixed[i]).LengthSquared() > MaxMove2) continue;
+            if ((cam - _fixed[i]).LengthSquared() > MaxRange2) continue;
             var lm = Ours[i];
             var site = lm.GetStaticObject();
             if (site == null) continue;
@@ -115,11 +115,11 @@ internal static class StaticSites
     /// <summary>
     /// Stored squared, 2.56e10, for the squared-distance test in DrawHidden.
     /// </summary>
-    const double MaxMove2 = 160000.0 * 160000.0;
+    const double MaxRange2 = 160000.0 * 160000.0;
 
     /// <summary>
     /// Limit on the distance from the camera to the site's surface point, applied after the coarser
-    /// MaxMove2 cull.
+    /// MaxRange2 cull.
     /// </summary>
     const double DrawnRange = 150000.0;
 
@@ -222,12 +222,12 @@ internal static class StaticSites
             Register(body, lm);
             Ours.Add(lm);
             placed++;
-            var world = earth.GetDirCcfFromLatLon(lat, lon);
+            var dir = earth.GetDirCcfFromLatLon(lat, lon);
             // Game ground is the terrain height minus the sea-level offset; game 12.5 against a
             // modelled 10.0 gives an offset of +2.5.
-            var gameHere = earth.GetTerrainHeightFromDirCcf(world, true) - CatapultMod.SeaLevelOffset(earth, world);
+            var gameHere = earth.GetTerrainHeightFromDirCcf(dir, true) - CatapultMod.SeaLevelOffset(earth, dir);
             var offset = gameHere - modelHere;
-            var underneath = earth.GetTerrainHeightFromDirCcf(world, true) - CatapultMod.SeaLevelOffset(earth, world);
+            var underneath = earth.GetTerrainHeightFromDirCcf(dir, true) - CatapultMod.SeaLevelOffset(earth, dir);
             // the difference between what the colliders sit on and what the body draws
             worstError = Math.Max(worstError, Math.Abs(underneath - gameHere));
             // Stored negated, so the +2.5 example becomes a GroundOffset of -2.5.
